@@ -73,7 +73,7 @@ public class UIManager : MonoBehaviour
         {
             Slider_backgroundSize.gameObject.SetActive(Variables.Instance.currentExercice == Variables.Exercices.VVSD);
             Slider_scrollSpeed.gameObject.SetActive(Variables.Instance.currentExercice == Variables.Exercices.VVSD);
-            Text_Measure.text = (subjectiveVerticalRotation.measureIndex + 1).ToString("F0") + "/" + Variables.Instance.inputAngles.Count.ToString("F0");
+            Text_Measure.text = (subjectiveVerticalRotation.measureIndex + 1).ToString("F0") + "/" + Variables.Instance.angles.Count.ToString("F0");
             if (subjectiveVerticalRotation.tiltIndex < Variables.Instance.headAngles.Count)
             {
                 Text_Inclinaison.text = (subjectiveVerticalRotation.tiltIndex + 1).ToString("F0") + "/" + Variables.Instance.headAngles.Count.ToString("F0")  + " : " + Variables.Instance.headAngles[subjectiveVerticalRotation.tiltIndex].ToString();
