@@ -91,9 +91,9 @@ public class SubjectiveVerticalRotation : MonoBehaviour
             Variables.Instance.currentRFTType == Variables.RFTTypes.ROOM);
 
         // In the box frame the rod is halved along its own length axis only, so a vertical rod
-        // shrinks in Y... here X for vertical and Y for horizontal as the pivot axes are set up.
-        RodPivot.localScale = new Vector3(Variables.Instance.currentType == Variables.Types.ROD && Variables.Instance.currentRFTType == Variables.RFTTypes.BOX && Variables.Instance.currentMode == Variables.Modes.VERTICAL ? 0.5f : 1,
-            Variables.Instance.currentType == Variables.Types.ROD && Variables.Instance.currentRFTType == Variables.RFTTypes.BOX && Variables.Instance.currentMode == Variables.Modes.HORIZONTAL ? 0.5f : 1, 1);
+        // shrinks in Y and a horizontal rod, whose bar lies turned a quarter under the pivot, in X.
+        RodPivot.localScale = new Vector3(Variables.Instance.currentType == Variables.Types.ROD && Variables.Instance.currentRFTType == Variables.RFTTypes.BOX && Variables.Instance.currentMode == Variables.Modes.HORIZONTAL ? 0.5f : 1,
+            Variables.Instance.currentType == Variables.Types.ROD && Variables.Instance.currentRFTType == Variables.RFTTypes.BOX && Variables.Instance.currentMode == Variables.Modes.VERTICAL ? 0.5f : 1, 1);
         // Must run after the scale above because it sets position and the bar scales from the
         // current exercise parameters.
         SetSpecialRodScale();
