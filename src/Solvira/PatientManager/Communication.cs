@@ -20,6 +20,8 @@ namespace Solvira.PatientManager
         public int port = 5005;
         private TcpListener _listener;
         private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
+        private readonly byte[] _bytes = new byte[4096];
+        private readonly char[] _chars = new char[4096];
         private readonly StringBuilder _received = new StringBuilder();
 
         private void Start()
@@ -36,12 +38,10 @@ namespace Solvira.PatientManager
             }
             if (_patientManager == null) return;
 
-            var bytes = new byte[4096];
-            var chars = new char[bytes.Length];
             while (_patientManager.Available > 0)
             {
-                int count = _patientManager.GetStream().Read(bytes, 0, bytes.Length);
-                _received.Append(chars, 0, _decoder.GetChars(bytes, 0, count, chars, 0));
+                int count = _patientManager.GetStream().Read(_bytes, 0, _bytes.Length);
+                _received.Append(_chars, 0, _decoder.GetChars(_bytes, 0, count, _chars, 0));
             }
             for (int end; (end = _received.ToString().IndexOf('\n')) >= 0;)
             {
