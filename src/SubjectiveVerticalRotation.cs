@@ -34,6 +34,7 @@ public class SubjectiveVerticalRotation : MonoBehaviour
     public bool isTestEnded = false;
     private Coroutine C_ShowArrows;
     private float _vvsdRotationCoefficient = 1;
+    private UnityEngine.Events.UnityAction _onInitialization;
 
     public Results resultsContainer = new Results();
 
@@ -55,11 +56,16 @@ public class SubjectiveVerticalRotation : MonoBehaviour
         tiltIndex = 0;
 
         //Script starts when the Patient Manager connects to the headset and sends all the values
-        Solvira.PatientManager.Communication.OnInitialization.AddListener(delegate
+        Solvira.PatientManager.Communication.OnInitialization.AddListener(_onInitialization = delegate
         {
             SetRodAngle(Variables.Instance.angles[0]);
             NextSequence(true);
         });
+    }
+
+    private void OnDestroy()
+    {
+        Solvira.PatientManager.Communication.OnInitialization.RemoveListener(_onInitialization);
     }
 
     private void Update()

@@ -19,6 +19,7 @@ public class UIManager : MonoBehaviour
 	public SwitchBlock Switch_Asservissement;
 
 	public GameObject finalResultPanel;
+	private UnityEngine.Events.UnityAction _onInitialization;
     void Awake()
     {
         // Only the first instance is kept; later duplicates destroy their whole game object.
@@ -42,7 +43,7 @@ public class UIManager : MonoBehaviour
         Update();
 
 
-        Solvira.PatientManager.Communication.OnInitialization.AddListener(delegate
+        Solvira.PatientManager.Communication.OnInitialization.AddListener(_onInitialization = delegate
         {
             Slider_backgroundSize.SetValue(Variables.Instance.VVSDRodDistance);
             Slider_scrollSpeed.SetValue(Variables.Instance.rotationSpeed);
@@ -54,6 +55,11 @@ public class UIManager : MonoBehaviour
             StartCoroutine(LoadUIComponents());
 		});
 	}
+
+    private void OnDestroy()
+    {
+        Solvira.PatientManager.Communication.OnInitialization.RemoveListener(_onInitialization);
+    }
 
     private IEnumerator LoadUIComponents()
     {

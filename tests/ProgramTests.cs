@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Solvira.PatientManager;
 using UnityEngine;
-using UnityEngine.Events;
 using Valve.VR;
 using Xunit;
 
@@ -22,9 +21,9 @@ public class ProgramTests : IDisposable
         ""angles"":[20,-15,10],""headAngles"":[20,-20],""modeInclinaison"":false,""headAngleTolerance"":10,""asservissement"":false,
         ""VVSDRodDistance"":1,""rotationSpeed"":30,""RFTAngle"":-15,""showArrows"":true,""imageIndex"":1}";
 
-    readonly UIManager ui;
-    readonly SubjectiveVerticalRotation rod;
-    readonly int port;
+    UIManager ui;
+    SubjectiveVerticalRotation rod;
+    int port;
     readonly Action onQuit;
     int quits;
     TcpClient patientManager;
@@ -32,16 +31,21 @@ public class ProgramTests : IDisposable
 
     public ProgramTests()
     {
+        onQuit = () => quits++;
+        Application.quitting += onQuit;
+        Build();
+    }
+
+    /// <summary>Builds the scene as the start does, on a free port, and runs its first frame.</summary>
+    void Build()
+    {
         Communication.CommunicationEtablished = false;
-        Communication.OnInitialization = new UnityEvent();
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         ui = Program.BuildScene(port);
         rod = ui.subjectiveVerticalRotation;
-        onQuit = () => quits++;
-        Application.quitting += onQuit;
         PlayerLoop.Frame(0);
     }
 
@@ -83,6 +87,17 @@ public class ProgramTests : IDisposable
         Assert.Equal(30, ui.Slider_scrollSpeed.GetValue());
         Assert.Equal(10, ui.Slider_tolerence.GetValue());
         Assert.True(ui.Switch_Asservissement.isOn);
+
+        // A scene built again after this one is destroyed starts alone, with no result from the destroyed one.
+        Press(KeyCode.Space);
+        Received();
+        PlayerLoop.DestroyScene();
+        patientManager.Dispose();
+        Build();
+        Connect();
+        Assert.Equal(20, rod.GetRodAngle(), 3);
+        Assert.Equal("1/3", ui.Text_Measure.text);
+        Assert.Empty(Variables.Instance.angleResult);
     }
 
     [Fact]
