@@ -149,11 +149,11 @@ public class SubjectiveVerticalRotation : MonoBehaviour
             _rightBall.GetComponent<Rigidbody>().velocity = _rightBall.forward * 3;
         }
 
-        bool ghtrigger = triggerAction.GetState(SteamVR_Input_Sources.LeftHand);
-        bool Dhtrigger = triggerAction.GetState(SteamVR_Input_Sources.RightHand);
+        bool leftTrigger = triggerAction.GetState(SteamVR_Input_Sources.LeftHand);
+        bool rightTrigger = triggerAction.GetState(SteamVR_Input_Sources.RightHand);
 
         // Left trigger turns one way and right the other; both held cancel to zero.
-        float triggerFloat = (ghtrigger ? -1 : 0) + (Dhtrigger ? 1 : 0);
+        float triggerFloat = (leftTrigger ? -1 : 0) + (rightTrigger ? 1 : 0);
 
         // Clamped so trigger plus keyboard axis never exceeds full fast speed.
         float fastDeltaAngle = Mathf.Clamp(Input.GetAxis("MoveFast") + triggerFloat, -1, 1);
